@@ -10,10 +10,10 @@ namespace NodeProbe.Tests
     // These run through stubs/services: Debian's proxies on loopback and the lookup stand-in.
     public class CheckTests
     {
-        private static List<ProbeResult> Run(string lines, bool metadata = true, CancellationToken cancel = default(CancellationToken), int concurrency = 4)
+        private static List<ProbeResult> Run(string lines, bool metadata = true)
         {
             var results = new ConcurrentBag<ProbeResult>();
-            ProbeEngine.Run(ProxyParser.Parse(lines), new ProbeOptions { TimeoutSeconds = 2, Concurrency = concurrency, IncludeMetadata = metadata }, cancel, results.Add);
+            ProbeEngine.Run(ProxyParser.Parse(lines), new ProbeOptions { TimeoutSeconds = 2, IncludeMetadata = metadata }, CancellationToken.None, results.Add);
             return results.OrderBy(r => r.Index).ToList();
         }
 
