@@ -79,8 +79,7 @@ namespace NodeProbe.Tests
             using (MainForm form = new MainForm())
             {
                 form.Show();
-                Clipboard.SetText(Helpers.SocksWithLogin + "\n" + Helpers.SocksFallbackExit);
-                Helpers.Find<Button>(form, "粘贴节点").PerformClick();
+                Helpers.Paste(form, Helpers.SocksWithLogin + "\n" + Helpers.SocksFallbackExit);
                 Button start = Helpers.Find<Button>(form, "开始检测");
                 start.PerformClick();
                 Helpers.PumpUntil(() => start.Text == "开始检测");
@@ -101,8 +100,7 @@ namespace NodeProbe.Tests
         {
             MainForm form = new MainForm();
             form.Show();
-            Clipboard.SetText(string.Join("\n", Enumerable.Repeat(Helpers.SocksUnknownExit, 20)));
-            Helpers.Find<Button>(form, "粘贴节点").PerformClick();
+            Helpers.Paste(form, string.Join("\n", Enumerable.Repeat(Helpers.SocksUnknownExit, 20)));
             Helpers.Find<Button>(form, "开始检测").PerformClick();
             form.Close();
             Assert.False(form.IsDisposed);

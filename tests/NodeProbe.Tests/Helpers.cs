@@ -34,6 +34,13 @@ namespace NodeProbe.Tests
             return null;
         }
 
+        // Puts the lines on the clipboard and clicks 粘贴节点, as a user pastes nodes.
+        internal static void Paste(Form form, string lines)
+        {
+            Clipboard.SetText(lines);
+            Find<Button>(form, "粘贴节点").PerformClick();
+        }
+
         internal static void PumpUntil(Func<bool> done, int seconds = 60)
         {
             Stopwatch timer = Stopwatch.StartNew();

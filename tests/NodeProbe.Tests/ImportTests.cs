@@ -13,8 +13,7 @@ namespace NodeProbe.Tests
             using (MainForm form = new MainForm())
             {
                 form.Show();
-                Clipboard.SetText("1.2.3.4:8080:alice:hunter2\r\n127.0.0.1:21082\r\n");
-                Helpers.Find<Button>(form, "粘贴节点").PerformClick();
+                Helpers.Paste(form, "1.2.3.4:8080:alice:hunter2\r\n127.0.0.1:21082\r\n");
                 DataGridView grid = Helpers.Find<DataGridView>(form);
                 Assert.Equal(new[] { "1.2.3.4:8080", "127.0.0.1:21082" }, grid.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells[0].Value));
                 Assert.Equal("账号 / 密码已隐藏", grid.Rows[0].Cells[0].ToolTipText);
@@ -32,11 +31,9 @@ namespace NodeProbe.Tests
             using (MainForm form = new MainForm())
             {
                 form.Show();
-                Clipboard.SetText("1.2.3.4:8080");
-                Helpers.Find<Button>(form, "粘贴节点").PerformClick();
-                Clipboard.SetText("1.2.3.4:8080:user");
+                Helpers.Paste(form, "1.2.3.4:8080");
                 Func<bool> shown = Helpers.CloseDialogWhenShown("请检查节点格式");
-                Helpers.Find<Button>(form, "粘贴节点").PerformClick();
+                Helpers.Paste(form, "1.2.3.4:8080:user");
                 Assert.True(shown());
                 Assert.Equal("1.2.3.4:8080", Helpers.Find<DataGridView>(form).Rows[0].Cells[0].Value);
             }
