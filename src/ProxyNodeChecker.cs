@@ -190,8 +190,8 @@ namespace NodeProbe
         internal static string ReadLine(Stream stream, int maxBytes)
         {
             List<byte> bytes = new List<byte>();
-            // The limit counts the trailing CR, so a line may hold up to maxBytes bytes before the
-            // CRLF. A bare LF without a preceding CR is rejected as malformed.
+            // The limit counts the trailing CR, so a line may hold up to maxBytes - 1 bytes before
+            // the CRLF. A bare LF without a preceding CR is rejected as malformed.
             while (bytes.Count <= maxBytes)
             {
                 int value = stream.ReadByte();
