@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Net.NetworkInformation;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 namespace NodeProbe
 {

@@ -13,7 +13,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace NodeProbe
 {
@@ -158,10 +157,10 @@ namespace NodeProbe
     internal sealed class TunnelConnection : IDisposable
     {
         internal readonly TcpClient Client;
-        internal System.Threading.Timer Timer;
-        internal System.Threading.CancellationTokenRegistration Registration;
+        internal Timer Timer;
+        internal CancellationTokenRegistration Registration;
         internal volatile bool TimedOut;
-        public System.IO.Stream Stream { get; internal set; }
+        public Stream Stream { get; internal set; }
         internal TunnelConnection(TcpClient client) { Client = client; }
         internal void Abort() { try { Client.Close(); } catch { } }
         public void Dispose()
@@ -246,7 +245,7 @@ namespace NodeProbe
             // The timer aborts the socket once the whole budget elapses, so a proxy that trickles
             // bytes cannot stretch connect plus handshake past one timeout; TimedOut is set first
             // so the catch block can tell a timeout from other failures.
-            tunnel.Timer = new System.Threading.Timer(_ => { tunnel.TimedOut = true; tunnel.Abort(); }, null, timeout, Timeout.Infinite);
+            tunnel.Timer = new Timer(_ => { tunnel.TimedOut = true; tunnel.Abort(); }, null, timeout, Timeout.Infinite);
             tunnel.Registration = cancel.Register(tunnel.Abort);
             try
             {
