@@ -407,15 +407,15 @@ namespace NodeProbe
 
         internal static byte[] ReadBody(Stream stream, Dictionary<string, string> headers)
         {
-            string length;
+            string value;
             using (MemoryStream body = new MemoryStream())
             {
             // Chunked encoding takes precedence over Content-Length when both are present. With
             // neither header, the body is read until close, which relies on the request having
             // sent Connection: close.
-            if (headers.TryGetValue("Transfer-Encoding", out length))
+            if (headers.TryGetValue("Transfer-Encoding", out value))
             {
-                if (!length.Equals("chunked", StringComparison.OrdinalIgnoreCase)) throw new ProbeFailure("不支持的 HTTP 传输编码。");
+                if (!value.Equals("chunked", StringComparison.OrdinalIgnoreCase)) throw new ProbeFailure("不支持的 HTTP 传输编码。");
                 while (true)
                 {
                     string line = ProxyTransport.ReadLine(stream, 128);
@@ -441,10 +441,10 @@ namespace NodeProbe
                     if (terminator[0] != 13 || terminator[1] != 10) throw new ProbeFailure("响应块分隔符无效。");
                 }
             }
-            else if (headers.TryGetValue("Content-Length", out length))
+            else if (headers.TryGetValue("Content-Length", out value))
             {
                 int declared;
-                if (!int.TryParse(length, out declared) || declared < 0 || declared > BodyLimit) throw new ProbeFailure("响应大小无效或超出限制。");
+                if (!int.TryParse(value, out declared) || declared < 0 || declared > BodyLimit) throw new ProbeFailure("响应大小无效或超出限制。");
                 byte[] data = ProxyTransport.ReadExact(stream, declared); body.Write(data, 0, data.Length);
             }
             else
