@@ -104,7 +104,7 @@ namespace NodeProbe.Tests
             Helpers.Find<Button>(form, "开始检测").PerformClick();
             form.Close();
             Assert.False(form.IsDisposed);
-            Assert.Equal("正在停止，等待当前连接结束…", Helpers.Find<Label>(form, "正在停止，等待当前连接结束…").Text);
+            Assert.NotNull(Helpers.Find<Label>(form, "正在停止，等待当前连接结束…"));
             Helpers.PumpUntil(() => form.IsDisposed);
         }
     }
